@@ -1,0 +1,42 @@
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using singpass_client.Models;
+using Jwk = singpass_client.Models.Jwk;
+
+namespace singpass_client.Corppass;
+
+/// <summary>
+/// Each instance creates its own HttpClient, and every lookup fetches the key set again because
+/// nothing is cached.
+/// </summary>
+public class CorppassJwksClient
+{
+    private readonly HttpClient _httpClient;
+    private readonly string _jwksUrl;
+
+    public CorppassJwksClient(string jwksUrl)
+    {
+        _httpClient = new HttpClient();
+        _jwksUrl = jwksUrl;
+    }
+
+    public async Task<Jwks> FetchJwks()
+    {
+        // Blocks on .Result, and the status code is not checked before the body is read.
+        var response = _httpClient.GetAsync(_jwksUrl).Result;
+        var jwks = response.Content.ReadFromJsonAsync<Jwks>().Result;
+        return jwks;
+    }
+
+    /// <summary>
+    /// Returns null when the key set or its keys are missing or no kid matches, and the first match
+    /// if the kid occurs more than once.
+    /// </summary>
+    public Jwk? GetJwkByKid(string kid)
+    {
+        var jwks = FetchJwks().Result;
+        return jwks?.Keys?.FirstOrDefault(k => k.Kid == kid);
+    }
+}

@@ -1,0 +1,22 @@
+using System.Security.Cryptography;
+
+namespace singpass_client.Corppass;
+
+public interface ICorppassClient
+{
+    Task<CorppassPushedAuthorizationResponse> CreatePushedAuthorizationRequestAsync(
+        string state, string nonce, string signingPrivateKeyPath,
+        CancellationToken cancellationToken = default);
+
+    string GenerateAuthorizationUrl(CorppassPushedAuthorizationResponse response);
+
+    Task<CorppassTokenApiResponse> ExchangeCodeAsync(
+        string code, string nonce, string signingPrivateKeyPath,
+        ECDsa publicKey, ECDsa privateKey,
+        CancellationToken cancellationToken = default);
+
+    Task<CorpassMyInfo> GetUserProfileAsync(
+        string accessToken, string signingPrivateKeyPath, 
+        ECDsa publicKey, ECDsa privateKey,
+        CancellationToken cancellationToken = default);
+}

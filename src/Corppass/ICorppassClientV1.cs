@@ -1,0 +1,14 @@
+namespace singpass_client.Corppass;
+
+public interface ICorppassClientV1
+{
+    Task<CorppassPushedAuthorizationResponse> CreatePushedAuthorizationRequestAsync(
+        string state, string nonce, string signingPrivateKeyPath,
+        CancellationToken cancellationToken = default);
+
+    Task<CorppassTokenApiResponse> RetrieveTokenAsync(
+        string code, string codeVerifier, string signingPrivateKeyPath,
+        CancellationToken cancellationToken = default);
+
+    Task<CorpassMyInfo> GetUserProfileAsync(string accessToken);
+}
