@@ -9,7 +9,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using singpass_client.SingpassExtensions;
-using singpass_client.utils;
+using CorppassAuthApiResponse = singpass_client.v2.corppass.CorppassResponseAuthApi;
+using PkceUtility = singpass_client.v2.GlobalUtility;
+using SingpassUtility = singpass_client.v2.GlobalUtility;
+using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
+using GlobalUtility = singpass_client.v2.GlobalUtility;
 
 namespace singpass_client.Corppass;
 
@@ -246,5 +250,53 @@ public class CorppassClient : ICorppassClient
         );
 
         return authorizationUri;
+    }
+
+    /// <summary>
+    /// publicKey and privateKey must be the ephemeral pair that the access token is bound to. The
+    /// profile arrives as a JWE, decrypted with the private key at signingPrivateKeyPath.
+    /// </summary>
+    public async Task<CorppassIDToken> GetUserProfileAsync(
+        string accessToken,
+        string signingPrivateKeyPath,
+        ECDsa publicKey,
+        ECDsa privateKey,
+        CancellationToken cancellationToken = default)
+    {
+        _logger.LogInformation("Getting Corppass user profile for access token");
+
+        var ath = CorppassUtility.ComputeATH(accessToken);
+
+        _logger.LogDebug("Generating Corppass DPop JWT...");
+        var (dpopProofToken, _, _) = CorppassUtility.GenerateEphemeralDPopJWTFromKey(
+            publicKey, privateKey, _options.UserInfoDPoPHTU, ath, "GET");
+        _logger.LogDebug("Generated Corppass DPop JWT");
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, _options.UserInfoEndpoint);
+        request.Headers.Authorization = new AuthenticationHeaderValue("DPoP", accessToken);
+        request.Headers.Add("DPoP", dpopProofToken);
+
+        using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        var content = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+
+        if (!response.IsSuccessStatusCode)
+        {
+            _logger.LogError(
+                "Failed to retrieve Corppass user profile with status code {StatusCode} and error {Error}",
+                response.StatusCode,
+                content
+            );
+            throw new CorppassException("Failed to retrieve Corppass user profile.", response.StatusCode, content);
+        }
+
+        _logger.LogDebug("Decrypting user profile JWE");
+        var result = GlobalUtility.DecryptJweToJwt(GlobalUtility.LoadECDHPrivateKey(signingPrivateKeyPath), content);
+        if (!result.Success)
+        {
+            _logger.LogError("Failed to decrypt user profile JWE: {ErrorMessage}", result.ErrorMessage);
+            throw new CorppassException("Failed to decrypt user profile JWE: " + result.ErrorMessage);
+        }
+
+        return GlobalUtility.ParseCorppassEntityInfo(result.ParsedJwt);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading;
@@ -8,7 +9,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using singpass_client.SingpassExtensions;
-using singpass_client.utils;
+using CorppassAuthApiResponse = singpass_client.v2.corppass.CorppassResponseAuthApi;
+using PkceUtility = singpass_client.v2.GlobalUtility;
+using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
+using GlobalUtility = singpass_client.v2.GlobalUtility;
 using FormUrlEncodedContent = System.Net.Http.FormUrlEncodedContent;
 using HttpClient = System.Net.Http.HttpClient;
 using HttpMethod = System.Net.Http.HttpMethod;
@@ -157,7 +161,7 @@ public class CorppassClientV1 : ICorppassClientV1
         };
         // Unlike CorppassClient, this sets the charset explicitly.
         request.Content.Headers.ContentType =
-            new MediaTypeHeaderValue("application/x-www-form-urlencoded; charset=utf-8");
+            new MediaTypeHeaderValue("application/x-www-form-urlencoded") { CharSet = "utf-8" };
 
         _logger.LogDebug("Sending Token request");
         // This waits synchronously, blocking the thread, inside an async method.
@@ -186,5 +190,32 @@ public class CorppassClientV1 : ICorppassClientV1
 
         return JsonConvert.DeserializeObject<CorppassTokenApiResponse>(content)
                ?? throw new CorppassException("Failed to deserialize token response.");
+    }
+
+    /// <summary>
+    /// Like the token call, this sends no DPoP proof: the access token goes as Bearer and the
+    /// profile arrives as a signed JWT.
+    /// </summary>
+    public async Task<CorppassIDToken> GetUserProfileAsync(string accessToken)
+    {
+        _logger.LogInformation("Getting Corppass user profile for access token");
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, _options.UserInfoEndpoint);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+
+        using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
+        var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+
+        if (!response.IsSuccessStatusCode)
+        {
+            _logger.LogError(
+                "Failed to retrieve Corppass user profile with status code {StatusCode} and error {Error}",
+                response.StatusCode,
+                content
+            );
+            throw new CorppassException("Failed to retrieve Corppass user profile.", response.StatusCode, content);
+        }
+
+        return GlobalUtility.ParseCorppassEntityInfo(new JwtSecurityTokenHandler().ReadJwtToken(content));
     }
 }

@@ -78,7 +78,8 @@ public class CorppassUtility
     ECDsa publicKey,
     ECDsa privateKey,
     string htu,
-    string? ath = null)
+    string? ath = null,
+    string htm = "POST")
     {
         // Export the public key as JWK
         var jwk = GenerateEphemeralPublicJsonWebKey(publicKey);
@@ -89,7 +90,7 @@ public class CorppassUtility
         {
         new Claim("iat", new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64),
         new Claim("jti", Guid.NewGuid().ToString()),
-        new Claim("htm", "POST"),
+        new Claim("htm", htm),
         new Claim("htu", htu)
     };
 

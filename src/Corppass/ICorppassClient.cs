@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using CorpassMyInfo = singpass_client.v2.corppass.CorppassIDToken;
 
 namespace singpass_client.Corppass;
 

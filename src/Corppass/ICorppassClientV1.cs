@@ -1,3 +1,5 @@
+using CorpassMyInfo = singpass_client.v2.corppass.CorppassIDToken;
+
 namespace singpass_client.Corppass;
 
 public interface ICorppassClientV1

@@ -1,3 +1,7 @@
+using SingpassAuthorizationRequest = singpass_client.v2.singpass.SingpassCacheItem;
+using SingpassMyInfo = singpass_client.v2.singpass.SingpassUserInfo;
+using SingpassTokenResponse = singpass_client.v2.singpass.SingpassResponseTokenApi;
+
 namespace singpass_client.Singpass;
 
 public interface ISingpassClient

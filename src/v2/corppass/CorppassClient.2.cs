@@ -6,6 +6,7 @@ using Jose;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using singpass_client.Corppass;
+using CorppassUserInfo = singpass_client.v2.corppass.CorppassIDToken;
 
 namespace singpass_client.v2.corppass;
 

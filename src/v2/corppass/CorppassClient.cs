@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using singpass_client.SingpassExtensions;
+using CorppassUserInfo = singpass_client.v2.corppass.CorppassIDToken;
 
 namespace singpass_client.v2.corppass;
 

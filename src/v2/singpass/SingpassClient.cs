@@ -23,7 +23,7 @@ public class SingpassCacheItem {
     public string State { get; set; } = string.Empty;
     public string CodeVerifier { get; set; } = string.Empty;
     public string Nonce { get; set; } = string.Empty;
-    public SingpassRequestType Type { get; set; } = SingpassRequestType.Auth!;
+    public SingpassRequestType Type { get; set; } = SingpassRequestType.UNDEFINED;
     public SingpassUserCard? UserInfo { get; set; }
 }
 /// <summary>

@@ -1,0 +1,74 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Web;
+using Jose;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+
+namespace singpass_client.Tests;
+
+/// <summary>
+/// The client's keys as PEM files, and the service's own signing key.
+/// </summary>
+internal static class Keys
+{
+    public static readonly ECDsa Signing = ECDsa.Create(ECCurve.NamedCurves.nistP521);
+    public static readonly ECDiffieHellman Encryption = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+    public static readonly ECDsa Service = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    public static readonly string SigningPath = Write(Signing.ExportECPrivateKeyPem());
+    public static readonly string EncryptionPath = Write(Encryption.ExportECPrivateKeyPem());
+
+    private static string Write(string pem)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, pem);
+        return path;
+    }
+}
+
+/// <summary>
+/// The primary handler of every client's HttpClient: records each request with its body and
+/// answers as the service would.
+/// </summary>
+internal sealed class FakeService(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    public List<(HttpRequestMessage Request, string Body)> Calls { get; } = [];
+
+    public HttpRequestMessage Request => Calls.Single().Request;
+
+    public System.Collections.Specialized.NameValueCollection Form => HttpUtility.ParseQueryString(Calls.Single().Body);
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Calls.Add((request, request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken)));
+        return answer(request);
+    }
+
+    public static FakeService Answering(object body, HttpStatusCode status = HttpStatusCode.OK) =>
+        new(_ => new HttpResponseMessage(status)
+        {
+            Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body))
+        });
+}
+
+internal static class Container
+{
+    /// <summary>
+    /// Registers as a caller does, swaps only the primary handler, and resolves T.
+    /// </summary>
+    public static T Resolve<T>(Action<IServiceCollection> register, FakeService service) where T : notnull
+    {
+        var services = new ServiceCollection().AddLogging();
+        register(services);
+        services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => service));
+        return services.BuildServiceProvider().GetRequiredService<T>();
+    }
+
+    public static string Signed(object claims) => JWT.Encode(claims, Keys.Service, JwsAlgorithm.ES256);
+
+    public static string Encrypted(object claims) =>
+        JWT.Encode(Signed(claims), Keys.Encryption, JweAlgorithm.ECDH_ES_A256KW, JweEncryption.A256GCM);
+
+    public static string S256(string verifier) =>
+        Base64Url.Encode(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
+}
