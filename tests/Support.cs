@@ -34,6 +34,11 @@ internal sealed class FakeService(Func<HttpRequestMessage, HttpResponseMessage> 
 {
     public List<(HttpRequestMessage Request, string Body)> Calls { get; } = [];
 
+    /// <summary>
+    /// How long the service takes to answer; the wait ends when the caller cancels.
+    /// </summary>
+    public TimeSpan Delay { get; init; }
+
     public HttpRequestMessage Request => Calls.Single().Request;
 
     public System.Collections.Specialized.NameValueCollection Form => HttpUtility.ParseQueryString(Calls.Single().Body);
@@ -41,6 +46,7 @@ internal sealed class FakeService(Func<HttpRequestMessage, HttpResponseMessage> 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Calls.Add((request, request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken)));
+        await Task.Delay(Delay, cancellationToken);
         return answer(request);
     }
 
@@ -68,6 +74,21 @@ internal static class Container
 
     public static string Encrypted(object claims) =>
         JWT.Encode(Signed(claims), Keys.Encryption, JweAlgorithm.ECDH_ES_A256KW, JweEncryption.A256GCM);
+
+    /// <summary>
+    /// The claims of a signed token, read only when its signature holds for the public key.
+    /// </summary>
+    public static Dictionary<string, object> Verified(string token, ECDsa publicKey) =>
+        JWT.Decode<Dictionary<string, object>>(token, publicKey);
+
+    public static (ECDsa PublicKey, ECDsa PrivateKey) Restore(string publicPem, string privatePem)
+    {
+        var publicKey = ECDsa.Create();
+        publicKey.ImportFromPem(publicPem);
+        var privateKey = ECDsa.Create();
+        privateKey.ImportFromPem(privatePem);
+        return (publicKey, privateKey);
+    }
 
     public static string S256(string verifier) =>
         Base64Url.Encode(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
