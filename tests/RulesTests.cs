@@ -41,6 +41,17 @@ public class RulesTests
     }
 
     [Fact]
+    public void AllRegistrationsTogetherResolveEveryClient()
+    {
+        var provider = new ServiceCollection().AddLogging()
+            .AddSingpassClient(Settings.Singpass).AddCorppassClient(Settings.Corppass).AddCorppassLegacyClients(Settings.CorppassLegacy)
+            .BuildServiceProvider();
+
+        Assert.All(new[] { typeof(ISingpassClient), typeof(Singpass.ISingpassClient), typeof(ICorppassClientV2), typeof(ICorppassClient), typeof(ICorppassClientV1) },
+            type => Assert.NotNull(provider.GetRequiredService(type)));
+    }
+
+    [Fact]
     public async Task NonSuccessAnswerBecomesTheClientsExceptionWithStatusAndBody()
     {
         var refusal = FakeService.Answering("""{"error":"invalid_grant"}""", HttpStatusCode.BadRequest);

@@ -21,12 +21,14 @@ public static class SingpassServiceExtensions
         includePrivateParameters ? key.ExportECPrivateKeyPem() : key.ExportSubjectPublicKeyInfoPem();
 
     /// <summary>
-    /// Registers the v2 Singpass client with its settings and their validator.
+    /// Registers the v2 Singpass client and the older Singpass client with their settings and
+    /// their validator.
     /// </summary>
     public static IServiceCollection AddSingpassClient(this IServiceCollection services, Action<SingpassOptions> configure)
     {
         services.AddOptionsWithValidator<SingpassOptions, SingpassOptionsValidator>(configure);
         services.AddTimedHttpClient<ISingpassClient, SingpassClient, SingpassOptions>(o => o.HttpTimeout);
+        services.AddTimedHttpClient<Singpass.ISingpassClient, Singpass.SingpassClient, SingpassOptions>(o => o.HttpTimeout);
         return services;
     }
 
@@ -62,7 +64,8 @@ public static class SingpassServiceExtensions
 
     /// <summary>
     /// A typed HttpClient whose Timeout comes from the settings; when that is null no timeout is
-    /// set from options.
+    /// set from options. The client is named by its full type name, as the older and the v2
+    /// interfaces share their short names.
     /// </summary>
     private static void AddTimedHttpClient<TClient, TImplementation, TOptions>(this IServiceCollection services,
         Func<TOptions, TimeSpan?> timeout)
@@ -70,7 +73,7 @@ public static class SingpassServiceExtensions
         where TImplementation : class, TClient
         where TOptions : class
     {
-        services.AddHttpClient<TClient, TImplementation>((provider, client) =>
+        services.AddHttpClient<TClient, TImplementation>(typeof(TClient).FullName!, (provider, client) =>
         {
             var value = timeout(provider.GetRequiredService<IOptions<TOptions>>().Value);
             if (value != null) client.Timeout = value.Value;

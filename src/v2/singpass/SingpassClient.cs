@@ -263,23 +263,31 @@ public class SingpassClient : ISingpassClient {
 
         _logger.LogInformation("Received user profile response");
 
-        _logger.LogInformation("Loading private key for decrypting user profile");
+        return Task.FromResult(ReadUserInfo(content, _options.KeyEncPath, _logger));
+    }
 
-        var ecdh = GlobalUtility.LoadECDHPrivateKey(_options.KeyEncPath);
-        _logger.LogInformation("Decrypting user profile JWE");
+    /*
+     * Decrypts the user profile JWE with the key at encryptionKeyPath and reads its person_info claim
+     */
+    internal static SingpassUserInfo ReadUserInfo(string content, string encryptionKeyPath, ILogger logger) {
+
+        logger.LogInformation("Loading private key for decrypting user profile");
+
+        var ecdh = GlobalUtility.LoadECDHPrivateKey(encryptionKeyPath);
+        logger.LogInformation("Decrypting user profile JWE");
         // The response body is a JWE encrypted to the service's encryption key; it is decrypted
         // into a signed JWT.
         var jwtDecrypted = GlobalUtility.DecryptJweToJwt(ecdh, content);
-        _logger.LogInformation("Decryption result: Success={Success}, ErrorMessage={ErrorMessage}", jwtDecrypted.Success, jwtDecrypted.ErrorMessage);
-        _logger.LogInformation("Decrypted user profile JWT");
+        logger.LogInformation("Decryption result: Success={Success}, ErrorMessage={ErrorMessage}", jwtDecrypted.Success, jwtDecrypted.ErrorMessage);
+        logger.LogInformation("Decrypted user profile JWT");
         if (jwtDecrypted.Success) {
 
             // ParsedJwt is assumed set when Success is true.
             jwtDecrypted.ParsedJwt!.Payload.TryGetValue("person_info", out object? personInfoCode);
-            _logger.LogDebug("Extracted person_info claim");
+            logger.LogDebug("Extracted person_info claim");
 
             if (personInfoCode == null) {
-                _logger.LogError("person_info claim is missing in the decrypted JWT");
+                logger.LogError("person_info claim is missing in the decrypted JWT");
                 throw new SingpassException("person_info claim is missing in the decrypted JWT.");
             }
 
@@ -287,13 +295,13 @@ public class SingpassClient : ISingpassClient {
                 // The claim object is turned back into JSON text and then mapped onto
                 // SingpassUserInfo.
                 string json = personInfoCode?.ToString() ?? throw new SingpassException("Failed to deserialize person_info claim.");
-                return Task.FromResult(JsonConvert.DeserializeObject<SingpassUserInfo>(json) ?? throw new SingpassException("Failed to deserialize person_info claim."));
+                return JsonConvert.DeserializeObject<SingpassUserInfo>(json) ?? throw new SingpassException("Failed to deserialize person_info claim.");
             } catch (Exception ex) {
-                _logger.LogError(ex, "Failed to parse person_info claim");
+                logger.LogError(ex, "Failed to parse person_info claim");
                 throw new SingpassException("Failed to parse person_info claim.", ex);
             }
         } else {
-            _logger.LogError("Failed to decrypt user profile JWE: {ErrorMessage}", jwtDecrypted.ErrorMessage);
+            logger.LogError("Failed to decrypt user profile JWE: {ErrorMessage}", jwtDecrypted.ErrorMessage);
             throw new SingpassException("Failed to decrypt user profile JWE: " + jwtDecrypted.ErrorMessage);
         }
     }
