@@ -23,7 +23,7 @@ public class RulesTests
             ["ClientId", "PAREndpoint", "PARCallbackUrl", "PARDPoPHTU", "AuthorizationEndpoint", "TokenCallbackUrl", "TokenEndpoint", "TokenDPoPHTU"] },
         { s => s.AddCorppassClient(_ => { }), typeof(ICorppassClientV2),
             ["ClientId", "PAREndpoint", "PARCallbackUrl", "PARDPoPHTU", "AuthorizationEndpoint", "TokenCallbackUrl", "TokenEndpoint", "TokenDPoPHTU"] },
-        { s => s.AddCorppassLegacyClients(o => o.AuthorizationEndpoint = ""), typeof(ICorppassClientV1),
+        { s => s.AddCorppassLegacyClients(_ => { }), typeof(ICorppassClientV1),
             ["ClientId", "PAREndpoint", "TokenCallbackUrl"] },
     };
 
