@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using Microsoft.IdentityModel.Tokens;
 using singpass_client.Corppass;
 using singpass_client.SingpassExtensions;
 using Xunit;
@@ -51,9 +53,10 @@ public class LegacyCorppassTests
         var profile = await Client<ICorppassClient>(service).GetUserProfileAsync("at", Keys.EncryptionPath, publicKey, privateKey);
 
         Assert.Equal(("ACME PTE LTD", v2.corppass.CorppassEntityType.NON_UEN), (profile.EntityName, profile.EntityType));
-        Assert.Equal(("DPoP at", "https://cp.test/userinfo"), (service.Request.Headers.Authorization!.ToString(), service.Request.RequestUri!.ToString()));
+        Assert.Equal("DPoP at", service.Request.Headers.Authorization!.ToString());
         var proof = Container.Verified(service.Request.Headers.GetValues("DPoP").Single(), publicKey);
-        Assert.Equal(("GET", Container.S256("at")), (proof["htm"].ToString(), proof["ath"].ToString()));
+        Assert.Equal(("GET", Container.S256("at"), service.Request.RequestUri!.ToString()),
+            (proof["htm"].ToString(), proof["ath"].ToString(), proof["htu"].ToString()));
     }
 
     [Fact]
@@ -106,12 +109,20 @@ public class LegacyCorppassTests
     }
 
     [Fact]
-    public void IdTokenIsDecryptedWithTheEncryptionKey()
+    public void IdTokenIsReturnedOnlyWhenTheServiceKeySignedItForThisClient()
     {
-        var idToken = CorppassUtility.DecryptIDToken(
-            Container.Encrypted(new { sub = "u1", nonce = "n1" }), CorppassUtility.LoadPrivateKey(Keys.EncryptionPath), new Models.Jwk());
+        var point = Keys.Service.ExportParameters(false).Q;
+        var jwk = new Models.Jwk { Kty = "EC", Crv = "P-256", X = Jose.Base64Url.Encode(point.X), Y = Jose.Base64Url.Encode(point.Y) };
+        var claims = new { sub = "u1", nonce = "n1", iss = "cp", aud = "old-client", exp = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds() };
+        var key = CorppassUtility.LoadPrivateKey(Keys.EncryptionPath);
+
+        var idToken = CorppassUtility.DecryptIDToken(Container.Encrypted(claims), key, jwk, "cp", "old-client");
 
         Assert.Equal(("u1", "n1"), (idToken.Subject, idToken.Payload["nonce"].ToString()));
+        var signedByAnother = Jose.JWT.Encode(Jose.JWT.Encode(claims, ECDsa.Create(ECCurve.NamedCurves.nistP256), Jose.JwsAlgorithm.ES256),
+            Keys.Encryption, Jose.JweAlgorithm.ECDH_ES_A256KW, Jose.JweEncryption.A256GCM);
+        Assert.ThrowsAny<SecurityTokenException>(() => CorppassUtility.DecryptIDToken(signedByAnother, key, jwk, "cp", "old-client"));
+        Assert.ThrowsAny<SecurityTokenException>(() => CorppassUtility.DecryptIDToken(Container.Encrypted(claims), key, jwk, "cp", "another-client"));
     }
 
     private static int FreePort()

@@ -45,7 +45,7 @@ internal static class Settings
         o.PARCallbackUrl = o.TokenCallbackUrl = Callback;
         o.AuthorizationEndpoint = "https://cp.test/auth";
         o.TokenEndpoint = o.TokenDPoPHTU = "https://cp.test/token";
-        o.UserInfoEndpoint = o.UserInfoDPoPHTU = "https://cp.test/userinfo";
+        // The userinfo endpoint and its DPoP htu stay at their defaults.
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public class CorppassOptions
     public string TokenCallbackUrl { get; set; } = string.Empty;
     public string TokenDPoPHTU { get; set; } = "https://stg-id.corppass.gov.sg/mga/sps/oauth/oauth20/token";
     public string UserInfoEndpoint { get; set; } = "https://stg-id.corppass.gov.sg/userinfo";
-    public string UserInfoDPoPHTU { get; set; } = "https://stg-id.corppass.gov.sg/mga/sps/oauth/oauth20/token";
+    public string UserInfoDPoPHTU { get; set; } = "https://stg-id.corppass.gov.sg/userinfo";
     public string CorppassJwksEndpoint { get; set; } = "https://stg-id.corppass.gov.sg/.well-known/keys";
 
     [JsonIgnore]

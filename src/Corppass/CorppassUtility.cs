@@ -158,7 +158,8 @@ public class CorppassUtility
         return corppassJwk;
     }
 
-    public static JwtSecurityToken DecryptIDToken(string encryptedIdToken, ECDsa privateEncKey, Jwk corppassJwk)
+    public static JwtSecurityToken DecryptIDToken(string encryptedIdToken, ECDsa privateEncKey, Jwk corppassJwk,
+        string issuer, string audience)
     {
         var decryptedIdToken = Jose.JWT.DecodeBytes(encryptedIdToken, privateEncKey, Jose.JweAlgorithm.ECDH_ES_A256KW, Jose.JweEncryption.A256GCM);
 
@@ -167,6 +168,15 @@ public class CorppassUtility
         var idTokenHandler = new JwtSecurityTokenHandler();
         if (!idTokenHandler.CanReadToken(idToken))
             throw new InvalidOperationException("Decrypted ID token is not a valid JWT.");
-        return idTokenHandler.ReadJwtToken(idToken);
+        var signingKey = new JsonWebKey
+        {
+            Kid = corppassJwk.Kid, Kty = corppassJwk.Kty, Crv = corppassJwk.Crv, X = corppassJwk.X, Y = corppassJwk.Y
+        };
+        var parameters = new TokenValidationParameters
+        {
+            IssuerSigningKey = signingKey, ValidIssuer = issuer, ValidAudience = audience
+        };
+        idTokenHandler.ValidateToken(idToken, parameters, out var validatedToken);
+        return (JwtSecurityToken)validatedToken;
     }
 }
