@@ -98,7 +98,7 @@ public class CorppassClient : ICorppassClient
         // once the signing key has been loaded.
         formContent["client_assertion"] = assertionJwt;
 
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
         {
             Content = new FormUrlEncodedContent(formContent)
         };
@@ -183,7 +183,7 @@ public class CorppassClient : ICorppassClient
             CorppassUtility.GenerateEphemeralDPopJWTFromKey(publicKey, privateKey, _options.TokenDPoPHTU);
         _logger.LogDebug("Generated Corppass DPop JWT");
         
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
         {
             Content = new FormUrlEncodedContent(formContent)
         };
@@ -290,7 +290,8 @@ public class CorppassClient : ICorppassClient
         }
 
         _logger.LogDebug("Decrypting user profile JWE");
-        var result = GlobalUtility.DecryptJweToJwt(GlobalUtility.LoadECDHPrivateKey(signingPrivateKeyPath), content);
+        using var decryptionKey = GlobalUtility.LoadECDHPrivateKey(signingPrivateKeyPath);
+        var result = GlobalUtility.DecryptJweToJwt(decryptionKey, content);
         if (!result.Success)
         {
             _logger.LogError("Failed to decrypt user profile JWE: {ErrorMessage}", result.ErrorMessage);

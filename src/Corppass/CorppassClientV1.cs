@@ -86,7 +86,7 @@ public class CorppassClientV1 : ICorppassClientV1
 
         formContent["client_assertion"] = assertionJwt;
 
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
         {
             Content = new FormUrlEncodedContent(formContent)
         };
@@ -155,7 +155,7 @@ public class CorppassClientV1 : ICorppassClientV1
             ["client_assertion"] = assertionJwt,
         };
 
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
         {
             Content = new FormUrlEncodedContent(formContent)
         };

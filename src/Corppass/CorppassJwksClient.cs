@@ -8,24 +8,26 @@ using Jwk = singpass_client.Models.Jwk;
 namespace singpass_client.Corppass;
 
 /// <summary>
-/// Each instance creates its own HttpClient, and every lookup fetches the key set again because
+/// All instances share one HttpClient, and every lookup fetches the key set again because
 /// nothing is cached.
 /// </summary>
 public class CorppassJwksClient
 {
+    private static readonly HttpClient SharedHttpClient = new();
     private readonly HttpClient _httpClient;
     private readonly string _jwksUrl;
 
     public CorppassJwksClient(string jwksUrl)
     {
-        _httpClient = new HttpClient();
+        _httpClient = SharedHttpClient;
         _jwksUrl = jwksUrl;
     }
 
     public async Task<Jwks> FetchJwks()
     {
-        // Blocks on .Result, and the status code is not checked before the body is read.
+        // Blocks on .Result; an error status throws before the body is read.
         var response = _httpClient.GetAsync(_jwksUrl).Result;
+        response.EnsureSuccessStatusCode();
         var jwks = response.Content.ReadFromJsonAsync<Jwks>().Result;
         return jwks;
     }

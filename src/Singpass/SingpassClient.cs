@@ -107,7 +107,7 @@ public class SingpassClient : ISingpassClient
             ["client_assertion"] = GenerateJWTForTokenExchange(code, signingPrivateKeyPath),
         };
 
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
         {
             Content = new FormUrlEncodedContent(formContent)
         };

@@ -86,7 +86,7 @@ public class CorppassClient(
         formContent["client_assertion"] = signedJwtToken;
 
         // Prepare the PAR request message
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint)
         {
             Content = new FormUrlEncodedContent(formContent!),
         };
@@ -206,7 +206,7 @@ public class CorppassClient(
         _logger.LogDebug("Generated Corppass DPop JWT");
 
         // Prepare the token request message
-        var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _options.TokenEndpoint)
         {
             Content = new FormUrlEncodedContent(formContent!),
         };
@@ -307,7 +307,7 @@ public class CorppassClient(
         _logger.LogDebug("Loading private key for decrypting user profile");
         // A different key from the signing key; the encryption key at KeyEncPath decrypts the
         // response.
-        var privateKey0 = GlobalUtility.LoadECDHPrivateKey(_options.KeyEncPath);
+        using var privateKey0 = GlobalUtility.LoadECDHPrivateKey(_options.KeyEncPath);
 
         // Decrypt the JWE into a JWT
         _logger.LogDebug("Decrypting user profile JWE");

@@ -99,7 +99,7 @@ public class SingpassClient : ISingpassClient {
         // Added after the dictionary is built so the assertion is made for the chosen client ID.
         parameters["client_assertion"] = jwt;
 
-        var message = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint) {
+        using var message = new HttpRequestMessage(HttpMethod.Post, _options.PAREndpoint) {
             Content = new FormUrlEncodedContent(parameters)
         };
 
@@ -190,7 +190,7 @@ public class SingpassClient : ISingpassClient {
         _logger.LogDebug("Generated Singpass DPop JWT");
 
 
-        HttpRequestMessage message = new(HttpMethod.Post, _options.TokenEndpoint) {
+        using HttpRequestMessage message = new(HttpMethod.Post, _options.TokenEndpoint) {
             Content = new FormUrlEncodedContent(parameters)
         };
 
@@ -273,7 +273,7 @@ public class SingpassClient : ISingpassClient {
 
         logger.LogInformation("Loading private key for decrypting user profile");
 
-        var ecdh = GlobalUtility.LoadECDHPrivateKey(encryptionKeyPath);
+        using var ecdh = GlobalUtility.LoadECDHPrivateKey(encryptionKeyPath);
         logger.LogInformation("Decrypting user profile JWE");
         // The response body is a JWE encrypted to the service's encryption key; it is decrypted
         // into a signed JWT.
