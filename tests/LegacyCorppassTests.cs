@@ -119,8 +119,7 @@ public class LegacyCorppassTests
         var idToken = CorppassUtility.DecryptIDToken(Container.Encrypted(claims), key, jwk, "cp", "old-client");
 
         Assert.Equal(("u1", "n1"), (idToken.Subject, idToken.Payload["nonce"].ToString()));
-        var signedByAnother = Jose.JWT.Encode(Jose.JWT.Encode(claims, ECDsa.Create(ECCurve.NamedCurves.nistP256), Jose.JwsAlgorithm.ES256),
-            Keys.Encryption, Jose.JweAlgorithm.ECDH_ES_A256KW, Jose.JweEncryption.A256GCM);
+        var signedByAnother = Container.Encrypted(claims, ECDsa.Create(ECCurve.NamedCurves.nistP256));
         Assert.ThrowsAny<SecurityTokenException>(() => CorppassUtility.DecryptIDToken(signedByAnother, key, jwk, "cp", "old-client"));
         Assert.ThrowsAny<SecurityTokenException>(() => CorppassUtility.DecryptIDToken(Container.Encrypted(claims), key, jwk, "cp", "another-client"));
     }

@@ -70,10 +70,11 @@ internal static class Container
         return services.BuildServiceProvider().GetRequiredService<T>();
     }
 
-    public static string Signed(object claims) => JWT.Encode(claims, Keys.Service, JwsAlgorithm.ES256);
+    public static string Signed(object claims, ECDsa? signingKey = null) =>
+        JWT.Encode(claims, signingKey ?? Keys.Service, JwsAlgorithm.ES256);
 
-    public static string Encrypted(object claims) =>
-        JWT.Encode(Signed(claims), Keys.Encryption, JweAlgorithm.ECDH_ES_A256KW, JweEncryption.A256GCM);
+    public static string Encrypted(object claims, ECDsa? signingKey = null) =>
+        JWT.Encode(Signed(claims, signingKey), Keys.Encryption, JweAlgorithm.ECDH_ES_A256KW, JweEncryption.A256GCM);
 
     /// <summary>
     /// The claims of a signed token, read only when its signature holds for the public key.

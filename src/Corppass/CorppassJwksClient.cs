@@ -13,13 +13,11 @@ namespace singpass_client.Corppass;
 /// </summary>
 public class CorppassJwksClient
 {
-    private static readonly HttpClient SharedHttpClient = new();
-    private readonly HttpClient _httpClient;
+    private static readonly HttpClient _httpClient = new();
     private readonly string _jwksUrl;
 
     public CorppassJwksClient(string jwksUrl)
     {
-        _httpClient = SharedHttpClient;
         _jwksUrl = jwksUrl;
     }
 
