@@ -10,8 +10,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using singpass_client.SingpassExtensions;
 using CorppassAuthApiResponse = singpass_client.v2.corppass.CorppassResponseAuthApi;
-using PkceUtility = singpass_client.v2.GlobalUtility;
-using SingpassUtility = singpass_client.v2.GlobalUtility;
 using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
 using GlobalUtility = singpass_client.v2.GlobalUtility;
 
@@ -59,8 +57,8 @@ public class CorppassClient : ICorppassClient
         _logger.LogDebug("Creating Corppass authorization codeVerifier and codeChallenge");
         // The verifier stays on this side and is returned to the caller; only its S256 challenge
         // goes in the request.
-        var codeVerifier = PkceUtility.GenerateCodeVerifier();
-        var codeChallenge = PkceUtility.ComputeCodeChallenge(codeVerifier);
+        var codeVerifier = GlobalUtility.GenerateCodeVerifier();
+        var codeChallenge = GlobalUtility.ComputeCodeChallenge(codeVerifier);
 
         // Ordinal comparison keeps the parameter names exact and case-sensitive, so each name is
         // sent only once.
@@ -241,7 +239,7 @@ public class CorppassClient : ICorppassClient
         };
         
         var authorizationUri =
-            SingpassUtility.BuildUrl(_options.AuthorizationEndpoint, queryParams);
+            GlobalUtility.BuildUrl(_options.AuthorizationEndpoint, queryParams);
         
         _logger.LogInformation(
             "Generated Singpass authorization URL for state {State}: {AuthorizationUri}",

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using singpass_client.SingpassExtensions;
 using CorppassAuthApiResponse = singpass_client.v2.corppass.CorppassResponseAuthApi;
-using PkceUtility = singpass_client.v2.GlobalUtility;
 using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
 using GlobalUtility = singpass_client.v2.GlobalUtility;
 using FormUrlEncodedContent = System.Net.Http.FormUrlEncodedContent;
@@ -54,8 +53,8 @@ public class CorppassClientV1 : ICorppassClientV1
     {
         _logger.LogInformation("Creating Corppass pushed authorization request");
         _logger.LogDebug("Creating Corppass authorization codeVerifier and codeChallenge");
-        var codeVerifier = PkceUtility.GenerateCodeVerifier();
-        var codeChallenge = PkceUtility.ComputeCodeChallenge(codeVerifier);
+        var codeVerifier = GlobalUtility.GenerateCodeVerifier();
+        var codeChallenge = GlobalUtility.ComputeCodeChallenge(codeVerifier);
 
         var formContent = new Dictionary<string, string>(StringComparer.Ordinal)
         {

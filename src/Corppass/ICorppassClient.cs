@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using CorpassMyInfo = singpass_client.v2.corppass.CorppassIDToken;
+using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
 
 namespace singpass_client.Corppass;
 
@@ -16,7 +16,7 @@ public interface ICorppassClient
         ECDsa publicKey, ECDsa privateKey,
         CancellationToken cancellationToken = default);
 
-    Task<CorpassMyInfo> GetUserProfileAsync(
+    Task<CorppassIDToken> GetUserProfileAsync(
         string accessToken, string signingPrivateKeyPath, 
         ECDsa publicKey, ECDsa privateKey,
         CancellationToken cancellationToken = default);

@@ -1,4 +1,4 @@
-using CorpassMyInfo = singpass_client.v2.corppass.CorppassIDToken;
+using CorppassIDToken = singpass_client.v2.corppass.CorppassIDToken;
 
 namespace singpass_client.Corppass;
 
@@ -12,5 +12,5 @@ public interface ICorppassClientV1
         string code, string codeVerifier, string signingPrivateKeyPath,
         CancellationToken cancellationToken = default);
 
-    Task<CorpassMyInfo> GetUserProfileAsync(string accessToken);
+    Task<CorppassIDToken> GetUserProfileAsync(string accessToken);
 }
