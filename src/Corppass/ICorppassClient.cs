@@ -12,7 +12,7 @@ public interface ICorppassClient
     string GenerateAuthorizationUrl(CorppassPushedAuthorizationResponse response);
 
     Task<CorppassTokenApiResponse> ExchangeCodeAsync(
-        string code, string nonce, string signingPrivateKeyPath,
+        string code, string codeVerifier, string signingPrivateKeyPath,
         ECDsa publicKey, ECDsa privateKey,
         CancellationToken cancellationToken = default);
 

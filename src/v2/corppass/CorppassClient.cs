@@ -183,13 +183,13 @@ public class CorppassClient(
 
         // Generate the JWT-signed token for client authentication
         _logger.LogDebug("Generating Corppass Assertion JWT...");
-        var privateKey0 = GlobalUtility.LoadPrivateKey(_options.KeySigPath);
+        var signingKey = GlobalUtility.LoadPrivateKey(_options.KeySigPath);
         var signedJwtToken =
             GlobalUtility.GenerateJWTSignedToken(
                 _options.ClientId,
                 _options.TokenEndpoint,
                 _options.SigningKeyId,
-                privateKey0
+                signingKey
             );
         _logger.LogDebug("Generated Corppass JWT");
         formContent["client_assertion"] = signedJwtToken;
@@ -307,11 +307,11 @@ public class CorppassClient(
         _logger.LogDebug("Loading private key for decrypting user profile");
         // A different key from the signing key; the encryption key at KeyEncPath decrypts the
         // response.
-        using var privateKey0 = GlobalUtility.LoadECDHPrivateKey(_options.KeyEncPath);
+        using var decryptionKey = GlobalUtility.LoadECDHPrivateKey(_options.KeyEncPath);
 
         // Decrypt the JWE into a JWT
         _logger.LogDebug("Decrypting user profile JWE");
-        var result = GlobalUtility.DecryptJweToJwt(privateKey0, responseContent);
+        var result = GlobalUtility.DecryptJweToJwt(decryptionKey, responseContent);
         _logger.LogDebug("Decryption result: Success={Success}, ErrorMessage={ErrorMessage}", result.Success, result.ErrorMessage);
         _logger.LogDebug("Decrypted user profile JWT");
 

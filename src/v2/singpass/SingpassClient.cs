@@ -283,10 +283,10 @@ public class SingpassClient : ISingpassClient {
         if (jwtDecrypted.Success) {
 
             // ParsedJwt is assumed set when Success is true.
-            jwtDecrypted.ParsedJwt!.Payload.TryGetValue("person_info", out object? personInfoCode);
+            jwtDecrypted.ParsedJwt!.Payload.TryGetValue("person_info", out object? personInfo);
             logger.LogDebug("Extracted person_info claim");
 
-            if (personInfoCode == null) {
+            if (personInfo == null) {
                 logger.LogError("person_info claim is missing in the decrypted JWT");
                 throw new SingpassException("person_info claim is missing in the decrypted JWT.");
             }
@@ -294,7 +294,7 @@ public class SingpassClient : ISingpassClient {
             try {
                 // The claim object is turned back into JSON text and then mapped onto
                 // SingpassUserInfo.
-                string json = personInfoCode?.ToString() ?? throw new SingpassException("Failed to deserialize person_info claim.");
+                string json = personInfo?.ToString() ?? throw new SingpassException("Failed to deserialize person_info claim.");
                 return JsonConvert.DeserializeObject<SingpassUserInfo>(json) ?? throw new SingpassException("Failed to deserialize person_info claim.");
             } catch (Exception ex) {
                 logger.LogError(ex, "Failed to parse person_info claim");
