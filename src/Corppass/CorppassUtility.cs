@@ -15,8 +15,7 @@ public class CorppassUtility
         var publicParams = ecdsa.ExportParameters(false);
 
         var publicKey = ECDsa.Create(publicParams);
-        var privateKey = ecdsa;
-        return (publicKey, privateKey);
+        return (publicKey, ecdsa);
     }
 
     public static CorppassJsonWebKey GenerateEphemeralPublicJsonWebKey(ECDsa pubKey)
@@ -41,13 +40,9 @@ public class CorppassUtility
 
     public static (string dpop, ECDsa publicKey, ECDsa privateKey) GenerateEphemeralDPopJWT(string htu, string? ath = null)
     {
-        ECDsa ephemeralPublicKey;
-        ECDsa ephemeralPrivateKey;
-        (ephemeralPublicKey, ephemeralPrivateKey) = GenerateEphemeralKeyPair();
+        var (ephemeralPublicKey, ephemeralPrivateKey) = GenerateEphemeralKeyPair();
         var jwk = GenerateEphemeralPublicJsonWebKey(ephemeralPublicKey);
-        var signinCredentials = new SigningCredentials(new ECDsaSecurityKey(ephemeralPrivateKey), "ES256")
-        {
-        };
+        var signinCredentials = new SigningCredentials(new ECDsaSecurityKey(ephemeralPrivateKey), "ES256");
 
         var payload = new[]
         {
@@ -154,8 +149,7 @@ public class CorppassUtility
     public static Jwk FetchJwkFromCorppass(string corppassJwksUrl, string corppassJwkKid)
     {
         var jwksClient = new CorppassJwksClient(corppassJwksUrl);
-        Jwk corppassJwk = jwksClient.GetJwkByKid(corppassJwkKid);
-        return corppassJwk;
+        return jwksClient.GetJwkByKid(corppassJwkKid);
     }
 
     public static JwtSecurityToken DecryptIDToken(string encryptedIdToken, ECDsa privateEncKey, Jwk corppassJwk,

@@ -15,7 +15,7 @@ namespace singpass_client.v2.singpass;
 /// ephemeral key pair the DPoP proofs need.
 /// </summary>
 public class SingpassCacheItem {
-    public bool CreateChildren { get; set; } = false!;
+    public bool CreateChildren { get; set; } = false;
     public string? PrivateEphemeralKey { get; set; }
     public string? PublicEphemeralKey { get; set; }
     public string? Code { get; set; }
